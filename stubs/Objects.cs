@@ -41,8 +41,8 @@ namespace Microsoft.SqlServer.Management.Smo
                 lines.Add(" CONSTRAINT [PK_" + Name + "] PRIMARY KEY (" + string.Join(", ", key) + ")");
             if (so.DriForeignKeys)
                 foreach (XElement fk in E.Elements("ForeignKeys").Elements())
-                    lines.Add(" CONSTRAINT [" + fk.Attribute("Name") + "] FOREIGN KEY ([" + ((string)fk.Attribute("Columns")).Replace(",", "], [") + "]) REFERENCES [" + Schema + "].["
-                        + fk.Attribute("ReferencedTable") + "] ([" + ((string)fk.Attribute("ReferencedColumns")).Replace(",", "], [") + "])");
+                    lines.Add(" CONSTRAINT [" + (string)fk.Attribute("Name") + "] FOREIGN KEY ([" + ((string)fk.Attribute("Columns")).Replace(",", "], [") + "]) REFERENCES [" + Schema + "].["
+                        + (string)fk.Attribute("ReferencedTable") + "] ([" + ((string)fk.Attribute("ReferencedColumns")).Replace(",", "], [") + "])");
             return "CREATE TABLE [" + Schema + "].[" + Name + "](\n" + string.Join(",\n", lines) + "\n)";
         }
     }

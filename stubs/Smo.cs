@@ -45,7 +45,7 @@ namespace Microsoft.SqlServer.Management.Smo
         // A path on the server, such as c:\x\y.bak, is a file under the folder "disk" beside the server file.
         internal static string Disk(string serverPath)
         {
-            string[] parts = new[] { Path.GetDirectoryName(path), "disk" }.Concat(serverPath.Replace(":", "").Split('\\')).ToArray();
+            string[] parts = new[] { Path.GetDirectoryName(path), "disk" }.Concat((serverPath.Substring(0, 1).ToLowerInvariant() + serverPath.Substring(2)).Split('\\')).ToArray();
             string file = Path.Combine(parts);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             return file;

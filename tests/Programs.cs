@@ -9,11 +9,11 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Each test runs a program's own Main on a fresh copy of the sample server file.
-public class Programs
+public abstract class ServerFile
 {
     protected readonly string servers;
 
-    public Programs()
+    protected ServerFile()
     {
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         Directory.CreateDirectory(folder);
@@ -37,7 +37,10 @@ public class Programs
         }
         return output.ToString().Replace("\r", "");
     }
+}
 
+public class Programs : ServerFile
+{
     [Fact]
     public void LoginInfoPrintsEachLoginsPermissionObjectsAndPropertyNames()
     {

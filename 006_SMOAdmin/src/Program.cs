@@ -8,7 +8,10 @@ namespace SMOAdmin
     {
         static void Main(string[] args)
         {
-            TransferDB();
+            if (args.Length > 0)
+                typeof(Program).GetMethod(args[0], System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+            else
+                TransferDB();
         }
 
         static private void ListProperties()
@@ -49,6 +52,7 @@ namespace SMOAdmin
             step.Command = "select 1";
 
             job.Create();
+            step.Create();
             job.ApplyToTargetServer(srv.Name);
 
             job.Start();

@@ -11,7 +11,10 @@ namespace SMOLab
     {
         static void Main(string[] args)
         {
-            AdvScripter();
+            if (args.Length > 0)
+                typeof(Program).GetMethod(args[0], System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+            else
+                AdvScripter();
         }
 
         static void GetProperties()
