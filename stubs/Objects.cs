@@ -91,7 +91,7 @@ namespace Microsoft.SqlServer.Management.Smo
         internal override void OnCreate() => File.WriteAllText(Store.Disk(Get<string>("FileName")), "");
     }
 
-    public enum RangeType { Left, Right }
+    public enum RangeType { Left }
 
     public class PartitionFunction : SqlSmoObject
     {
@@ -347,7 +347,7 @@ namespace Microsoft.SqlServer.Management.Smo.Agent
 
 namespace Microsoft.SqlServer.Management.Smo.Broker
 {
-    public enum MessageTypeValidation { None, WellFormedXml }
+    public enum MessageTypeValidation { WellFormedXml }
     public enum MessageSource { Initiator, Target }
 
     public class ServiceBroker : SqlSmoObject
