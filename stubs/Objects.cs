@@ -11,14 +11,6 @@ using Microsoft.SqlServer.Management.Smo.Broker;
 
 namespace Microsoft.SqlServer.Management.Smo
 {
-    public partial class Database
-    {
-        public TableCollection Tables => Collection<TableCollection>("Tables");
-        public FileGroupCollection FileGroups => Collection<FileGroupCollection>("FileGroups");
-        public PartitionFunctionCollection PartitionFunctions => Collection<PartitionFunctionCollection>("PartitionFunctions");
-        public PartitionSchemeCollection PartitionSchemes => Collection<PartitionSchemeCollection>("PartitionSchemes");
-    }
-
     public class Table : SqlSmoObject
     {
         public Table(Database database, string name) : base(database, name) { Set("Schema", "dbo"); }

@@ -62,6 +62,8 @@ namespace Microsoft.SqlServer.Management.Smo
     public abstract class SqlSmoObject
     {
         static readonly string[] expensive = { "DataSpaceUsed", "IndexSpaceUsed", "SpaceAvailable" };
+        // The fields that a collection fetches with its members.
+        internal static readonly string[] defaultInitFields = { "Name", "Schema" };
         internal SqlSmoObject parent;
         internal XElement e;
         HashSet<string> got;
@@ -78,7 +80,7 @@ namespace Microsoft.SqlServer.Management.Smo
         }
 
         internal virtual XElement E => e;
-        internal HashSet<string> Got => got ?? (got = new HashSet<string> { "Name", "Schema" });
+        internal HashSet<string> Got => got ?? (got = new HashSet<string>(defaultInitFields));
         internal SqlSmoObject Root => parent == null ? this : parent.Root;
         internal virtual string CollectionName => GetType().Name + "s";
 
@@ -239,9 +241,8 @@ namespace Microsoft.SqlServer.Management.Smo
             {
                 if (items == null)
                 {
-                    items = new List<T>();
-                    foreach (XElement x in owner.E.Element(name)?.Elements() ?? Enumerable.Empty<XElement>())
-                        Add(SqlSmoObject.Wrap<T>(owner, x));
+                    items = (owner.E.Element(name)?.Elements() ?? Enumerable.Empty<XElement>()).Select(x => SqlSmoObject.Wrap<T>(owner, x)).ToList();
+                    Order();
                 }
                 return items;
             }
@@ -257,6 +258,11 @@ namespace Microsoft.SqlServer.Management.Smo
         public void Add(T item)
         {
             Items.Add(item);
+            Order();
+        }
+
+        void Order()
+        {
             if (ByName)
                 items.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
         }
@@ -420,9 +426,8 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public StringCollection GetDefaultInitFields(Type typeObject)
         {
-            var fields = new StringCollection { "Name" };
-            if (typeObject.GetProperty("Schema") != null)
-                fields.Add("Schema");
+            var fields = new StringCollection();
+            fields.AddRange(defaultInitFields.Where(f => typeObject.GetProperty(f) != null).ToArray());
             return fields;
         }
     }
@@ -464,10 +469,14 @@ namespace Microsoft.SqlServer.Management.Smo
         public string ObjectName { get; internal set; }
     }
 
-    public partial class Database : SqlSmoObject
+    public class Database : SqlSmoObject
     {
         public Database(Server server, string name) : base(server, name) { }
 
+        public TableCollection Tables => Collection<TableCollection>("Tables");
+        public FileGroupCollection FileGroups => Collection<FileGroupCollection>("FileGroups");
+        public PartitionFunctionCollection PartitionFunctions => Collection<PartitionFunctionCollection>("PartitionFunctions");
+        public PartitionSchemeCollection PartitionSchemes => Collection<PartitionSchemeCollection>("PartitionSchemes");
         public DatabaseOptions DatabaseOptions => Child<DatabaseOptions>("DatabaseOptions");
         public Broker.ServiceBroker ServiceBroker => Child<Broker.ServiceBroker>("ServiceBroker");
     }
