@@ -52,6 +52,11 @@ public class Explorer : ServerFile, IDisposable
         DoubleClick(pubs);
         DoubleClick(pubs.Nodes[0]);
         Assert.Equal("\"/Table[@Name='authors' and @Schema='dbo']\"", pubs.Nodes[0].Nodes[0].Text);
+        DoubleClick(pubs.Nodes[0].Nodes[0]);
+        TreeNode columns = pubs.Nodes[0].Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "ColumnCollection (Columns)");
+        DoubleClick(columns);
+        DoubleClick(columns.Nodes[0]);
+        Assert.Contains(columns.Nodes[0].Nodes.Cast<TreeNode>(), n => n.Text == "DataType:" && n.Nodes.Cast<TreeNode>().Single().Text == "Name: varchar(11)");
     }
 
     [Fact]

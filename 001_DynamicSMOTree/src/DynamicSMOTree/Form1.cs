@@ -47,13 +47,19 @@ private void Expandme(object sender, TreeNodeMouseClickEventArgs e)
 {
 if (e.Node is SmoNode)
 	{
-	// The cursor is saved so it can be restored once AddChildren returns.
+	// The cursor is saved so it can be restored once AddChildren returns or throws.
 	Cursor current = this.Cursor;
 	this.SuspendLayout();
 	this.Cursor = Cursors.WaitCursor;
-	((SmoNode) e.Node).AddChildren();
-	this.Cursor = current;
-	this.ResumeLayout();
+	try
+		{
+		((SmoNode) e.Node).AddChildren();
+		}
+	finally
+		{
+		this.Cursor = current;
+		this.ResumeLayout();
+		}
 	}
 }
 

@@ -166,12 +166,12 @@ namespace DynamicSMOTree
                             {
                                 newNode = tn.Nodes.Add(propertyInfo.Name + ":");
 
-                                foreach (var fi in propertyValue.GetType().GetFields())
+                                foreach (var fi in propertyValue.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
                                 {
                                     try
                                     {
                                         object v = fi.GetValue(propertyValue);
-                                        AddValues(fi, v, newNode);
+                                        AddValues(fi, propertyValue, newNode);
                                     }
                                     catch
                                     {
@@ -179,12 +179,12 @@ namespace DynamicSMOTree
                                     }
                                 }
 
-                                foreach (var pi in propertyValue.GetType().GetProperties())
+                                foreach (var pi in propertyValue.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                                 {
                                     try
                                     {
                                         object v = pi.GetValue(propertyValue, null);
-                                        AddValues(pi, v, newNode);
+                                        AddValues(pi, propertyValue, newNode);
                                     }
                                     catch
                                     {
@@ -194,7 +194,6 @@ namespace DynamicSMOTree
                             }
                         }
                     }
-                    childrenAdded = true;
                 }
             }
         }
@@ -252,12 +251,12 @@ namespace DynamicSMOTree
 
                                 if (fieldValue != null)
                                 {
-                                    foreach (var fi in fieldValue.GetType().GetFields())
+                                    foreach (var fi in fieldValue.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
                                     {
                                         try
                                         {
                                             object v = fi.GetValue(fieldValue);
-                                            AddValues(fi, v, newNode);
+                                            AddValues(fi, fieldValue, newNode);
                                         }
                                         catch
                                         {
@@ -265,12 +264,12 @@ namespace DynamicSMOTree
                                         }
                                     }
 
-                                    foreach (var pi in fieldValue.GetType().GetProperties())
+                                    foreach (var pi in fieldValue.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                                     {
                                         try
                                         {
                                             object v = pi.GetValue(fieldValue, null);
-                                            AddValues(pi, v, newNode);
+                                            AddValues(pi, fieldValue, newNode);
                                         }
                                         catch
                                         {
@@ -283,7 +282,6 @@ namespace DynamicSMOTree
                     }
                 }
             }
-            childrenAdded = true;
         }
 
 
