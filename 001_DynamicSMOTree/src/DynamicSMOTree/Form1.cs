@@ -39,7 +39,7 @@ private void LoadInstance_Click(object sender, EventArgs e)
 	this.server = new Microsoft.SqlServer.Management.Smo.Server(Instance.Text);
 	SmoNode Node = new SmoObjectNode(this.server, string.Empty);
 	Node.ToolTipText = server.Urn.Value;
-	SMOHierarchy.Nodes.Add((TreeNode) Node);
+	SMOHierarchy.Nodes.Add(Node);
 	Node.AddChildren();
 	}
 

@@ -86,7 +86,6 @@ namespace DynamicSMOTree
         {
             Type t = typeof(Configuration);
             ConfigProperty configProperty;
-            PropertyInfo pi2;
             string s;
             TreeNode n;
 
@@ -98,11 +97,10 @@ namespace DynamicSMOTree
                     configProperty = (ConfigProperty)pi1.GetValue(config, null);
                     foreach (var pi in typeof(ConfigProperty).GetProperties())
                     {
-                        pi2 = (PropertyInfo)pi;
-                        s = pi2.Name + ": ";
+                        s = pi.Name + ": ";
                         try
                         {
-                            s += pi2.GetValue(configProperty, null).ToString();
+                            s += pi.GetValue(configProperty, null).ToString();
                         }
                         catch
                         {
@@ -301,8 +299,7 @@ namespace DynamicSMOTree
 
                         foreach (var childObject in coll)
                         {
-                            SmoNode newnode;
-                            tn.Nodes.Add(newnode = MakeSmoNode(childObject));
+                            tn.Nodes.Add(MakeSmoNode(childObject));
                         }
                     }
                     else
@@ -320,8 +317,7 @@ namespace DynamicSMOTree
                                     object v = pi.GetValue(@object, null);
                                     if (v != null)
                                     {
-                                        SmoNode newnode;
-                                        tn.Nodes.Add(newnode = MakeSmoNode(v, pi.Name));
+                                        tn.Nodes.Add(MakeSmoNode(v, pi.Name));
                                     }
                                 }
                                 else
@@ -341,8 +337,7 @@ namespace DynamicSMOTree
                                         object v = fi.GetValue(@object);
                                         if (v != null)
                                         {
-                                            SmoNode newnode;
-                                            tn.Nodes.Add(newnode = MakeSmoNode(v, fi.Name));
+                                            tn.Nodes.Add(MakeSmoNode(v, fi.Name));
                                         }
                                     }
                                     else
@@ -370,7 +365,6 @@ namespace DynamicSMOTree
             int l;
             XPathExpressionBlock x = smoObject.Urn.XPathExpression[(l = smoObject.Urn.XPathExpression.Length) - 1];
             string end = (l == 1 ? "" : "/") + x.Name;
-            string u = smoObject.Urn.Value;
             base.Text = "\"" + smoObject.Urn.Value.Substring(smoObject.Urn.Value.LastIndexOf(end)) + "\"";
             if (name != string.Empty)
             {
